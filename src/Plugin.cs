@@ -78,14 +78,14 @@ namespace WeaponSafety
 
                 if (Input.GetKey(ModConfig.ToggleKey.Value))
                 {
-                    // A press while the safety is on releases it at once; the hold counter is not
-                    // advanced, so that same press can never reach the engage branch below.
+                    // A press while the safety is on releases it at once and is marked as used, so
+                    // that same press, held on, can never reach the engage branch below.
                     if (WeaponSafety.IsSafetyOn && !_keyTriggered) // When the key is pressed, just turn the safety off and stop processing.
                     {
                         WeaponSafety.ToggleSafety();
                         WeaponSafetyGUI.LogSnapshot($"key {ModConfig.ToggleKey.Value} (pressed -> safety OFF)");
                         _keyHoldTime = 0f;
-                        _keyTriggered = false;
+                        _keyTriggered = true;
                         return;
                     }
 
