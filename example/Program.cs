@@ -46,14 +46,16 @@ while ((line = Console.ReadLine()) != null)
         case "wield" when items.FirstOrDefault(i => i.name.ToLowerInvariant() == arg) is ItemEquippable item:
             inventory.Wield(item);
             break;
+        case "fire" or "sound" when gun == null:
+            Console.WriteLine("no gun wielded");
+            break;
         case "fire":
-            if (gun == null) { Console.WriteLine("no gun wielded"); break; }
             int shots = gun.Shots, sounds = gun.SoundsPlayed.Count;
             gun.Fire();
             Console.WriteLine($"{gun.name}: {(gun.Shots > shots ? "shot fired" : "no shot")}, "
                 + $"sound: {(gun.SoundsPlayed.Count > sounds ? gun.SoundsPlayed[^1] : "none")}");
             break;
-        case "sound" when gun != null && Sound(gun, arg) is Action play:
+        case "sound" when Sound(gun!, arg) is Action play:
             int before = gun.SoundsPlayed.Count;
             play();
             Console.WriteLine($"{gun.name} {arg} sound: {(gun.SoundsPlayed.Count > before ? "played" : "silent")}");

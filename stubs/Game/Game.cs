@@ -82,7 +82,7 @@ namespace Player
             WieldedItem = item;
             List<PUI_InventoryItem> rows = GuiManager.PlayerLayer.Inventory._rows;
             for (int i = 0; i < rows.Count; i++)
-                rows[i].CurrentState = _items[i] == item ? (ePUI_InventortyItemState)2 : ePUI_InventortyItemState.Normal;
+                rows[i].CurrentState = _items[i] == item ? ePUI_InventortyItemState.Wielded : ePUI_InventortyItemState.Normal;
         }
     }
 
@@ -113,7 +113,7 @@ public class GameStateManager
     public eGameStateName m_currentStateName = eGameStateName.Lobby;
 }
 
-public enum ePUI_InventortyItemState { Normal, Slim, Wielded }
+public enum ePUI_InventortyItemState { Normal = 0, Wielded = 2 }
 
 public class PUI_InventoryItem : MonoBehaviour
 {
