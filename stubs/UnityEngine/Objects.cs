@@ -176,7 +176,6 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
-        public Il2CppArrayBase<T> GetComponents<T>() where T : Component => gameObject.GetComponents<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) where T : Component =>
             gameObject.GetComponentsInChildren<T>(includeInactive);
 

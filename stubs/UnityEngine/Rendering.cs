@@ -6,8 +6,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
+    public enum SpriteMaskInteraction { None }
     public enum TextureFormat { RGBA32 }
     public enum RenderTextureFormat { ARGB32 }
 
@@ -56,7 +56,7 @@ namespace UnityEngine
     {
         private MaterialPropertyBlock _block;
 
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public Material sharedMaterial { get; set; }

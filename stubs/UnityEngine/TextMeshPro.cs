@@ -6,8 +6,8 @@ using UnityEngine;
 namespace TMPro
 {
     public enum TextAlignmentOptions { Left, Center, Right }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
-    public enum MaskingTypes { MaskOff, MaskHard, MaskSoft }
+    public enum TextOverflowModes { Overflow }
+    public enum MaskingTypes { MaskOff }
 
     public class TMP_FontAsset : Object { }
 
