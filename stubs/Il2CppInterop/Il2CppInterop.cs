@@ -44,17 +44,19 @@ namespace Il2CppInterop.Runtime.Injection
 
         public static void RegisterTypeInIl2Cpp<T>() where T : class => _registered.Add(typeof(T));
 
+        internal static bool IsRegistered(Type type) => _registered.Contains(type);
+
         /// <summary>Allocates the native object of a registered type; an unregistered type has none.</summary>
         public static IntPtr DerivedConstructorPointer<T>()
         {
-            if (!_registered.Contains(typeof(T)))
+            if (!IsRegistered(typeof(T)))
                 throw new InvalidOperationException($"{typeof(T).FullName} is not registered in IL2CPP: call RegisterTypeInIl2Cpp first.");
             return new IntPtr(Interlocked.Increment(ref _nextPointer));
         }
 
         public static void DerivedConstructorBody(Il2CppObjectBase objectBase)
         {
-            if (!_registered.Contains(objectBase.GetType()) || objectBase.Pointer == IntPtr.Zero)
+            if (!IsRegistered(objectBase.GetType()) || objectBase.Pointer == IntPtr.Zero)
                 throw new InvalidOperationException($"{objectBase.GetType().FullName} has no native object.");
         }
     }

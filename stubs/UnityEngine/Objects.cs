@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
@@ -97,8 +98,11 @@ namespace UnityEngine
 
         public void SetActive(bool value) => _activeSelf = value;
 
+        /// <summary>The engine's and the game's types are native; a plugin's type must be registered.</summary>
         public Component AddComponent(Type type)
         {
+            if (type.Assembly != typeof(GameObject).Assembly && !ClassInjector.IsRegistered(type))
+                throw new InvalidOperationException($"{type.FullName} is not registered in IL2CPP and cannot be added as a component.");
             var c = (Component)Activator.CreateInstance(type);
             c.gameObject = this;
             _components.Add(c);
