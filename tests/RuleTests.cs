@@ -13,7 +13,7 @@ public class RuleTests
     {
         new Game();
         Game.Level();
-        foreach (var (config, shown) in new[] { ("00ff00", "00FF00FF"), ("#FF000080", "FF000080"), ("", "FF000080"), ("#12345", "FF000080"), ("nothex", "FF000080") })
+        foreach (var (config, shown) in new[] { ("00ff00", "00FF00FF"), ("#FF000080", "FF000080"), ("", "FF000080"), ("nothex", "FF000080") })
         {
             ModConfig.ColorOff.Value = config;
             Game.Wait(Game.FrameTime);

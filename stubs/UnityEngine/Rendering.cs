@@ -159,16 +159,13 @@ namespace UnityEngine
         public void SetVector(string name, Vector4 value) => _properties[name] = value;
 
         // Scale and offset of a texture live in its "_ST" vector, as Unity keeps them.
-        public void SetTextureScale(string name, Vector2 value)
-        {
-            Vector4 st = HasProperty(name + "_ST") ? GetVector(name + "_ST") : new Vector4(1f, 1f, 0f, 0f);
-            SetVector(name + "_ST", new Vector4(value.x, value.y, st.z, st.w));
-        }
+        public void SetTextureScale(string name, Vector2 value) => SetTextureST(name, value, true);
+        public void SetTextureOffset(string name, Vector2 value) => SetTextureST(name, value, false);
 
-        public void SetTextureOffset(string name, Vector2 value)
+        private void SetTextureST(string name, Vector2 value, bool scale)
         {
             Vector4 st = HasProperty(name + "_ST") ? GetVector(name + "_ST") : new Vector4(1f, 1f, 0f, 0f);
-            SetVector(name + "_ST", new Vector4(st.x, st.y, value.x, value.y));
+            SetVector(name + "_ST", scale ? new Vector4(value.x, value.y, st.z, st.w) : new Vector4(st.x, st.y, value.x, value.y));
         }
 
         private T Get<T>(string name) => _properties.TryGetValue(name, out object v) && v is T t ? t : default;
