@@ -44,8 +44,8 @@ internal static class Anchors
                     $"box=({HudGeometry.F(box.xMin)}, {HudGeometry.F(box.yMin)})-({HudGeometry.F(box.xMax)}, {HudGeometry.F(box.yMax)})");
             }
             // Solo se acepta el icono si está en la zona inferior-derecha de la pantalla.
-            // Se recalcula en cada llamada.
-            if (box.center.x >= cam.pixelWidth * 0.5f && box.center.y >= cam.pixelHeight * 0.45f)
+            // Se recalcula en cada llamada. Screen y grows upward, so the lower part is the small y.
+            if (box.center.x >= cam.pixelWidth * 0.5f && box.center.y <= cam.pixelHeight * 0.45f)
             {
                 float iz = cam.WorldToScreenPoint(icon.position).z;
                 // A depth of zero or less means the icon is behind the camera, and
@@ -120,7 +120,7 @@ internal static class Anchors
             if (sp.z <= 0f) continue;
             // Rows that are visible but outside the lower-right region are counted as skipped only
             // for the log; rows behind the camera are not counted at all.
-            if (sp.x < regionX || sp.y < regionY) { skipped++; continue; }    // fuera de la esquina inferior-derecha
+            if (sp.x < regionX || sp.y > regionY) { skipped++; continue; }    // fuera de la esquina inferior-derecha
             visible++;
             // Keeps the two lowest rows in one pass: a new lowest pushes the old lowest down to
             // second.

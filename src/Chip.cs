@@ -464,7 +464,7 @@ internal static class Chip
     }
 
     // Smallest visible element without text that overlaps at least half of the text box
-    // and lies in the right half and upper part of the screen.
+    // and lies in the right half and lower part of the screen.
     internal static void SearchChipUnder(Transform root, Camera cam, Rect text, ref Transform best, ref float bestArea)
     {
         var all = root.GetComponentsInChildren<Transform>(true);
@@ -486,9 +486,9 @@ internal static class Chip
             if (!((t) is RectTransform) && t.GetComponent<Renderer>() == null) continue;
             if (!HudGeometry.ScreenRectOf(t, cam, out var r)) continue;
             if (r.width < 8f || r.height < 8f) continue;
-            // Restricts candidates to the right half and roughly the upper part of the screen
-            // (center above 45% of its height).
-            if (r.center.x < cam.pixelWidth * 0.5f || r.center.y < cam.pixelHeight * 0.45f) continue;
+            // Restricts candidates to the right half and roughly the lower part of the screen
+            // (center below 45% of its height; screen y grows upward).
+            if (r.center.x < cam.pixelWidth * 0.5f || r.center.y > cam.pixelHeight * 0.45f) continue;
             float ox = Mathf.Max(0f, Mathf.Min(r.xMax, text.xMax) - Mathf.Max(r.xMin, text.xMin));
             float oy = Mathf.Max(0f, Mathf.Min(r.yMax, text.yMax) - Mathf.Max(r.yMin, text.yMin));
             if (ox * oy < minOverlap) continue;

@@ -116,22 +116,22 @@ public class JobTests
     {
         new Game();
         Game.Level();
-        // The icon spans x 1816-1844 around y 500: its 8 px gap, the 14 px row margin and the 6 px
+        // The icon spans x 1816-1844 around y 100: its 8 px gap, the 14 px row margin and the 6 px
         // ChipPadding put the label's right edge at 1788.
-        Game.AssertLabelAt(1788f, 500f);
+        Game.AssertLabelAt(1788f, 100f);
 
         Object.Destroy(Game.Find("IconDisplay")!.gameObject);
         Game.Wait(1f);
-        Game.AssertLabelAt(1788f, 500f);
+        Game.AssertLabelAt(1788f, 100f);
 
-        // The lowest row is at y 540, the one above at 580; the rows end at x 1794.
+        // The lowest row is at y 140, the one above at 180; the rows end at x 1794.
         Game.Wait(1f);
-        Game.AssertLabelAt(1774f, 500f);
+        Game.AssertLabelAt(1774f, 100f);
 
         ModConfig.OffsetX.Value = -30f;
         ModConfig.OffsetY.Value = 12f;
         Game.Wait(Game.FrameTime);
-        Game.AssertLabelAt(1744f, 512f);
+        Game.AssertLabelAt(1744f, 112f);
     }
 
     [Fact]

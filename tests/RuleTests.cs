@@ -74,13 +74,18 @@ public class RuleTests
         new Game(rows: 1);
         Object.Destroy(Game.Find("IconDisplay")!.gameObject);
         Game.Level();
-        // The only row is at y 620: 33 px below it at 1080p.
-        Game.AssertLabelAt(1774f, 587f);
+        // The only row is at y 220: 33 px below it at 1080p.
+        Game.AssertLabelAt(1774f, 187f);
 
         // Moved left of the screen's centre, the row is out of the region; its text ends at x 880.
         GuiManager.PlayerLayer.Inventory.m_root.localPosition = new Vector3(-900f, 0f, 0f);
         Game.Wait(Game.FrameTime);
-        Game.AssertLabelAt(860f, 620f);
+        Game.AssertLabelAt(860f, 220f);
+
+        // Moved to the upper part of the screen, it is out of the region too.
+        GuiManager.PlayerLayer.Inventory.m_root.localPosition = new Vector3(0f, 600f, 0f);
+        Game.Wait(Game.FrameTime);
+        Game.AssertLabelAt(1760f, 820f);
     }
 
     [Fact]

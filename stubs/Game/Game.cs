@@ -154,7 +154,7 @@ public class GuiManager
 
     /// <summary>
     /// Replaces the HUD with a plain one: a camera above a canvas whose plane lies at the depth where
-    /// one world unit is one pixel; on it, right of the screen's centre, a row per item (name texts
+    /// one world unit is one pixel; on it, in the screen's lower right, a row per item (name texts
     /// on a panel sprite), 40 px apart, and the flashlight icon below the list's right end.
     /// </summary>
     internal static void LayOutPlayerHud(IList<ItemEquippable> items)
@@ -183,7 +183,7 @@ public class GuiManager
         for (int i = 0; i < items.Count; i++)
         {
             // The row's pivot is its right end, at x = 1794 px.
-            Transform rowT = Child("InvItem_" + items[i].name, list, 834f, 80f - 40f * i, typeof(RectTransform), typeof(PUI_InventoryItem));
+            Transform rowT = Child("InvItem_" + items[i].name, list, 834f, -320f - 40f * i, typeof(RectTransform), typeof(PUI_InventoryItem));
             ((RectTransform)rowT).sizeDelta = new Vector2(240f, 32f);
             ((RectTransform)rowT).pivot = new Vector2(1f, 0.5f);
             Transform panel = Child("Panel", rowT, -120f, 0f, typeof(SpriteRenderer));
@@ -198,7 +198,7 @@ public class GuiManager
             inventory._rows.Add(row);
         }
 
-        var icons = Child("IconDisplay", movement, 870f, -40f, typeof(PUI_InventoryIconDisplay)).GetComponent<PUI_InventoryIconDisplay>();
+        var icons = Child("IconDisplay", movement, 870f, -440f, typeof(PUI_InventoryIconDisplay)).GetComponent<PUI_InventoryIconDisplay>();
         Sprite iconSprite = SolidSprite("FlashlightIcon", new Color(1f, 0.9f, 0.5f, 1f), 4);
         foreach (bool on in new[] { true, false })
         {
