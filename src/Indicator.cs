@@ -286,8 +286,9 @@ namespace WeaponSafety
             _root = clone;
             _text = tmp;
             HudScan._template = template.transform;
-            // Reset so the first styling pass on this new clone gets logged again.
-            _loggedApplied = false;
+            // Reset so the first styling pass on this new clone gets logged again, and so the
+            // outline is copied onto it even when the reference text is the same.
+            _loggedApplied = false; _outlineFrom = null;
 
             // Positioned right away.
             try { Anchors.PlaceIndicator(clone.transform, template.transform, log: true); }

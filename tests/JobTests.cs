@@ -109,6 +109,11 @@ public class JobTests
         Game.Level();
         Assert.True(Game.Find("WeaponSafety_Status")!.gameObject.activeInHierarchy);
         Assert.Equal("SAFETY ON", Game.Label.text);
+
+        // A label lost in play is made again, and it too gets the list text's outline material.
+        Object.Destroy(Game.Label.gameObject);
+        Game.Wait(0.5f);
+        Assert.Equal("HUD_Font Material (WeaponSafety)", Game.Label.fontSharedMaterial.name);
     }
 
     [Fact]
