@@ -24,6 +24,7 @@ internal static class Chip
     internal static bool _loggedChipCalled;
     internal static bool _loggedChipRect;
     internal static Material _ownMaterial;
+    internal static Material _chipMaterial;
     internal static float _nextChipSearch = -9999f;
 
     internal static void ManageChip(Transform clone, Camera cam)
@@ -251,6 +252,9 @@ internal static class Chip
         // --- Own material: a 1x1 opaque white texture tinted with the material color (with its own
         // alpha) and a white vertex color, instead of the original sprite texture and material. ---
         var mat = new Material(shader);
+        // A chip's material outlives its GameObject: the previous chip's one is freed here.
+        if (_chipMaterial != null) UnityEngine.Object.Destroy(_chipMaterial);
+        _chipMaterial = mat;
         // A white 1x1 texture makes every pixel equal to the material colour, so the sprite's own
         // texture and shape no longer show.
         mat.mainTexture = OpaqueTexture();

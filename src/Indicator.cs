@@ -259,6 +259,7 @@ namespace WeaponSafety
                 // Reading fontMaterial creates a per-instance copy, so editing it can't affect the
                 // template or any other HUD text.
                 Material m = tmp.fontMaterial; // instantiates the per-instance material
+                _instanceMaterial = m;
                 if (m != null && m.HasProperty("_ClipRect"))
                 {
                     // The per-instance material is this indicator's alone:
@@ -311,6 +312,7 @@ namespace WeaponSafety
         // ----- Outline: copied from a reference text of the weapon list -----
 
         internal static TMP_Text _outlineFrom;
+        internal static Material _instanceMaterial;
         internal static bool _loggedOutline;
 
         /// <summary>
@@ -370,8 +372,11 @@ namespace WeaponSafety
                     own.SetVector("_ClipRect", new Vector4(-100000f, -100000f, 100000f, 100000f));
 
                 // The per-instance material is replaced, so the ClipRect neutralised at creation
-                // no longer applies. That is why it is reset on the copy above.
+                // no longer applies. That is why it is reset on the copy above. Nothing else
+                // holds that instance, so it is freed.
                 tmp.material = own;
+                if (_instanceMaterial != null) UnityEngine.Object.Destroy(_instanceMaterial);
+                _instanceMaterial = null;
                 // Setting the material does not always queue a text rebuild:
                 // force one.
                 tmp.havePropertiesChanged = true;
