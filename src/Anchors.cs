@@ -58,11 +58,11 @@ internal static class Anchors
                     _iconBoxStamp = Time.unscaledTime;
                     // The target is the indicator's right edge, 8 px left of the icon's left edge,
                     // at the icon's vertical centre.
-                    target = new Vector2(box.xMin - 8f, box.center.y);
+                    target = new Vector2(box.xMin - Chip.IconGap, box.center.y);
                     z = iz;
                     _anchorInfo = $"flashlight-icon (sun) box=({HudGeometry.F(box.xMin)}, {HudGeometry.F(box.yMin)})-" +
                         $"({HudGeometry.F(box.xMax)}, {HudGeometry.F(box.yMax)}) " +
-                        $"target=({HudGeometry.F(target.x)}, {HudGeometry.F(target.y)}) gap={HudGeometry.F(8f)}";
+                        $"target=({HudGeometry.F(target.x)}, {HudGeometry.F(target.y)}) gap={HudGeometry.F(Chip.IconGap)}";
                     return true;
                 }
             }
@@ -71,10 +71,10 @@ internal static class Anchors
         // so a brief flicker does not make the indicator jump to the row anchor and back.
         if (Time.unscaledTime - _iconBoxStamp > 1.5f) return false;
         // Fallback: caja recordada del icono durante 1,5 s tras perderlo.
-        target = new Vector2(_iconBox.xMin - 8f, _iconBox.center.y);
+        target = new Vector2(_iconBox.xMin - Chip.IconGap, _iconBox.center.y);
         z = _iconDepth;
         _anchorInfo = $"flashlight-icon (sun, saved box {HudGeometry.F(Time.unscaledTime - _iconBoxStamp)} s) " +
-            $"target=({HudGeometry.F(target.x)}, {HudGeometry.F(target.y)}) gap={HudGeometry.F(8f)}";
+            $"target=({HudGeometry.F(target.x)}, {HudGeometry.F(target.y)}) gap={HudGeometry.F(Chip.IconGap)}";
         return true;
     }
 

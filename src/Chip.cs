@@ -56,7 +56,7 @@ internal static class Chip
 
         // Margin scales with screen height against a 1080 px reference: 14 px at 1080, 28 px at
         // 2160.
-        float baseMargin = 14f * cam.pixelHeight / 1080f;
+        float baseMargin = Anchors.BaseChipPadding * cam.pixelHeight / 1080f;
         float extra = HudGeometry.ExtraPadding(cam);
         // A negative stored margin means none was measured from their panel, so the scaled default
         // is used.
@@ -433,7 +433,7 @@ internal static class Chip
         // Screen box of their panel: its height and its margins around the text are kept for fitting.
         if (!HudGeometry.ScreenRectOf(panel, cam, out var panelRect)) panelRect = default;
         _chipStartHeight = panelRect.height;
-        float marginLeft = 14f, marginRight = 14f;
+        float marginLeft = Anchors.BaseChipPadding, marginRight = Anchors.BaseChipPadding;
         // Margins are measured only from a real text box and a panel wider than 10 px; otherwise
         // they are marked unknown with -1.
         if (textOk && panelRect.width > 10f)
