@@ -173,11 +173,11 @@ internal static class Anchors
         // Ancla DIRECTA en el icono de la linterna: indicador a su IZQUIERDA, misma altura.
         // Sin icono visible → la estimación por filas.
         bool iconAnchored = false;
-        Vector2 a1 = default;
-        float a1z = 0f;
+        Vector2 target = default;
+        float targetZ = 0f;
         // A failure in the icon lookup is logged once and then falls through to the row anchor, so
         // placement still happens.
-        try { iconAnchored = TryIconAnchor(cam, out a1, out a1z); }
+        try { iconAnchored = TryIconAnchor(cam, out target, out targetZ); }
         catch (Exception ex)
         {
             if (!_loggedIconFail)
@@ -187,15 +187,15 @@ internal static class Anchors
             }
         }
         if (iconAnchored) { }   // anclado al icono
-        else if (TryGetAnchorScreen(cam, template, out a1, out a1z)) iconAnchored = false;   // fallback por filas
+        else if (TryGetAnchorScreen(cam, template, out target, out targetZ)) iconAnchored = false;   // fallback por filas
         else return;
-        a1.x += ModConfig.OffsetX.Value;     // ajuste del usuario: desplazar el indicador completo
-        a1.y += ModConfig.OffsetY.Value;
+        target.x += ModConfig.OffsetX.Value;     // ajuste del usuario: desplazar el indicador completo
+        target.y += ModConfig.OffsetY.Value;
         // A non-negative _marginRight overrides the default padding; otherwise 14 px is scaled by
         // height, e.g. 14 * 720 / 1080 ≈ 9.3 px at 720p.
-        a1.x -= (Chip._marginRight >= 0f ? Chip._marginRight : BaseChipPadding * cam.pixelHeight / 1080f)
+        target.x -= (Chip._marginRight >= 0f ? Chip._marginRight : BaseChipPadding * cam.pixelHeight / 1080f)
             + HudGeometry.ExtraPadding(cam);
-        _anchorTarget = a1;
+        _anchorTarget = target;
         // The kind is taken from the _anchorInfo prefix, so the "saved box" wording in
         // TryIconAnchor must stay in step with this string.
         string kind = !iconAnchored ? "rows" : _anchorInfo.StartsWith("flashlight-icon (sun, saved box", StringComparison.Ordinal) ? "icon-saved" : "flashlight-icon";
@@ -207,7 +207,7 @@ internal static class Anchors
         }
         // Only the icon path uses the correcting placement, because its target is a right edge;
         // the row path sets the pivot position directly.
-        if (iconAnchored) PlaceByRect(clone, cam, a1, a1z); else clone.position = cam.ScreenToWorldPoint(new Vector3(a1.x, a1.y, a1z));
+        if (iconAnchored) PlaceByRect(clone, cam, target, targetZ); else clone.position = cam.ScreenToWorldPoint(new Vector3(target.x, target.y, targetZ));
 
         // desplaza el indicador hacia la cámara a lo largo de la mira, acotado a la distancia libre
         // (nearClip + 5).

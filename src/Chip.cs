@@ -74,20 +74,20 @@ internal static class Chip
         if (Time.unscaledTime - Anchors._iconBoxStamp < 2f)
         {
             float limitX = Anchors._iconBox.xMin - IconGap;
-            float fondoLeftT = targetCX - targetW * 0.5f;
-            float fondoRightT = fondoLeftT + targetW;
+            float chipLeft = targetCX - targetW * 0.5f;
+            float chipRight = chipLeft + targetW;
             // The half-pixel tolerance keeps the chip from being clipped by rounding noise every
             // frame.
-            if (fondoRightT > limitX + 0.5f)
+            if (chipRight > limitX + 0.5f)
             {
                 // Clipping keeps the left edge fixed and moves the center left by half the removed
                 // width, e.g. a 300 px chip clipped by 40 px becomes 260 px with its center 20 px
                 // further left.
-                float clip = fondoRightT - limitX;
+                float clip = chipRight - limitX;
                 // The 40 px floor can still let the right edge pass the limit when the icon is
                 // very close to the text's left side.
-                targetW = Mathf.Max(40f, limitX - fondoLeftT);
-                targetCX = fondoLeftT + targetW * 0.5f;
+                targetW = Mathf.Max(40f, limitX - chipLeft);
+                targetCX = chipLeft + targetW * 0.5f;
                 // log on change (debug)
                 if (Mathf.Abs(clip - _previousClip) > 1f)
                 {
@@ -111,8 +111,8 @@ internal static class Chip
         var tr = chip.transform;
         // The chip is placed slightly farther from the camera than the text so it renders behind
         // it; the same depth is reused for the centering correction below.
-        float fondoZ = cam.WorldToScreenPoint(clone.position).z;
-        tr.position = cam.ScreenToWorldPoint(new Vector3(targetCX, targetCY, fondoZ + 0.3f));
+        float textZ = cam.WorldToScreenPoint(clone.position).z;
+        tr.position = cam.ScreenToWorldPoint(new Vector3(targetCX, targetCY, textZ + 0.3f));
         // Scaling is measured on screen rather than computed, because perspective and parent
         // scales make world size unknown; each pass multiplies scale by target/current, e.g.
         // target 200 px over current 160 px gives ratio 1.25. Three passes are a cap; the loop
@@ -129,16 +129,16 @@ internal static class Chip
             tr.localScale = new Vector3(s.x * ratioX, s.y * ratioY, s.z);
         }
         // Final correction of the centering (the scale transforms the pivot).
-        if (HudGeometry.ScreenRectOf(tr, cam, out var final_))
+        if (HudGeometry.ScreenRectOf(tr, cam, out var finalRect))
         {
-            float errX = targetCX - final_.center.x;
-            float errY = targetCY - final_.center.y;
+            float errX = targetCX - finalRect.center.x;
+            float errY = targetCY - finalRect.center.y;
             if (Mathf.Abs(errX) > 0.4f || Mathf.Abs(errY) > 0.4f)
             {
                 // The screen error is converted to a world offset by unprojecting two points at
                 // the same depth, so the correction stays valid under perspective.
-                var w0 = cam.ScreenToWorldPoint(new Vector3(final_.center.x, final_.center.y, fondoZ + 0.3f));
-                var w1 = cam.ScreenToWorldPoint(new Vector3(final_.center.x + errX, final_.center.y + errY, fondoZ + 0.3f));
+                var w0 = cam.ScreenToWorldPoint(new Vector3(finalRect.center.x, finalRect.center.y, textZ + 0.3f));
+                var w1 = cam.ScreenToWorldPoint(new Vector3(finalRect.center.x + errX, finalRect.center.y + errY, textZ + 0.3f));
                 tr.position += (w1 - w0);
             }
         }
@@ -167,9 +167,9 @@ internal static class Chip
         if (!_loggedChipRect)
         {
             _loggedChipRect = true;
-            if (HudGeometry.ScreenRectOf(tr, cam, out var final3))
-                WeaponSafetyGUI.LogDebug($"[chip] our chip = {HudGeometry.F(final3.width)}x{HudGeometry.F(final3.height)} " +
-                    $"at ({HudGeometry.F(final3.xMin)}, {HudGeometry.F(final3.yMin)})-({HudGeometry.F(final3.xMax)}, {HudGeometry.F(final3.yMax)}); " +
+            if (HudGeometry.ScreenRectOf(tr, cam, out var chipRect))
+                WeaponSafetyGUI.LogDebug($"[chip] our chip = {HudGeometry.F(chipRect.width)}x{HudGeometry.F(chipRect.height)} " +
+                    $"at ({HudGeometry.F(chipRect.xMin)}, {HudGeometry.F(chipRect.yMin)})-({HudGeometry.F(chipRect.xMax)}, {HudGeometry.F(chipRect.yMax)}); " +
                     $"text at ({HudGeometry.F(textRect.xMin)}, {HudGeometry.F(textRect.xMax)}) width {HudGeometry.F(textRect.width)}; " +
                     $"target width={HudGeometry.F(targetW)} centerX={HudGeometry.F(targetCX)}.");
         }

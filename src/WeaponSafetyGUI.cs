@@ -110,10 +110,10 @@ namespace WeaponSafety
             {
                 // When the stored HUD or inventory roots are inactive the whole HUD is hidden, and
                 // the indicator is kept for when it comes back.
-                bool ownStateDead =
+                bool hudHidden =
                     (HudScan._stableHudRoot != null && !HudScan._stableHudRoot.gameObject.activeInHierarchy) ||
                     (HudScan._inventoryRoot != null && !HudScan._inventoryRoot.gameObject.activeInHierarchy);
-                if (ownStateDead)
+                if (hudHidden)
                 {
                     // Keep the indicator: hide the chip and wait for the HUD to come back.
                     Chip.HideChip();
