@@ -186,9 +186,7 @@ internal static class Anchors
                 WeaponSafetyGUI.LogInfo("The flashlight icon anchor failed (" + ex.GetType().Name + "): using the weapon list.");
             }
         }
-        if (iconAnchored) { }   // anclado al icono
-        else if (TryGetAnchorScreen(cam, template, out target, out targetZ)) iconAnchored = false;   // fallback por filas
-        else return;
+        if (!iconAnchored && !TryGetAnchorScreen(cam, template, out target, out targetZ)) return;   // fallback por filas
         target.x += ModConfig.OffsetX.Value;     // ajuste del usuario: desplazar el indicador completo
         target.y += ModConfig.OffsetY.Value;
         // A non-negative _marginRight overrides the default padding; otherwise 14 px is scaled by

@@ -487,7 +487,7 @@ internal static class Chip
             // panel behind it.
             if (t.childCount > 0 && t.GetComponentsInChildren<TMP_Text>(true).Length > 0) continue;
             // Plain containers have no visual: they are only chosen if they have their own renderer.
-            if (!((t) is RectTransform) && t.GetComponent<Renderer>() == null) continue;
+            if (!(t is RectTransform) && t.GetComponent<Renderer>() == null) continue;
             if (!HudGeometry.ScreenRectOf(t, cam, out var r)) continue;
             if (r.width < 8f || r.height < 8f) continue;
             // Restricts candidates to the right half and roughly the lower part of the screen

@@ -171,7 +171,7 @@ namespace WeaponSafety
             // sweep and re-parenting both use this host.
             Transform host = HudScan._inventoryRoot != null ? HudScan._inventoryRoot : stable;
 
-            // 1st: sweep the leftovers from earlier creations BEFORE
+            // Sweep the leftovers from earlier creations BEFORE
             // cloning: a duplicate at the same anchor stacks on top
             // and visibly fattens the text.
             if (host != null)

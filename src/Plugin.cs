@@ -34,7 +34,7 @@ namespace WeaponSafety
             // The type must be registered with IL2CPP before AddComponent, or the game runtime
             // cannot create the injected MonoBehaviour.
             ClassInjector.RegisterTypeInIl2Cpp<WeaponSafetyBehaviour>();
-            WeaponSafetyBehaviour mod = AddComponent<WeaponSafetyBehaviour>();
+            AddComponent<WeaponSafetyBehaviour>();
         }
 
 
